@@ -1,0 +1,20 @@
+using System.Collections.Generic;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    public class AuthenticationResponseContract
+    {
+        public string ClaimsToken { get; set; }
+        public List<OnDemandClaimContract> OnDemandClaims { get; set; } = new List<OnDemandClaimContract>();
+        public List<DeviceScriptChecksumContract> DeviceScriptChecksums { get; set; } = new List<DeviceScriptChecksumContract>();
+        public List<string> VerifiedDnsNamesJwts { get; set; } = new List<string>();
+        public string OnBoardingCookie { get; set; }
+        public List<string> DnsServers { get; set; } = new List<string>();
+        public List<string> DnsSearchDomains { get; set; } = new List<string>();
+        public bool BlockLocalDnsRequests { get; set; }
+        public bool EnforceWindowsNetworkProfileAsDomain { get; set; }
+        public string PasswordWarning { get; set; }
+        public int InactivityTimeoutMinutes { get; set; }
+        public bool NetworkInactivityTimeoutEnabled { get; set; }
+    }
+}

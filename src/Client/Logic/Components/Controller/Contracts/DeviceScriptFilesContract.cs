@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    public class DeviceScriptFilesContract
+    {
+        public List<DeviceScriptFileContract> Data { get; set; } = new List<DeviceScriptFileContract>();
+    }
+}

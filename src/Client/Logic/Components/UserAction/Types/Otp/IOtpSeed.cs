@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp
+{
+    public interface IOtpSeed
+    {
+        string Seed { get; }
+    }
+}

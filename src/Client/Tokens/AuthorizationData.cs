@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Shared.Client.Tokens
+{
+    public class AuthorizationData
+    {
+        public string Token { get; set; }
+        public Dictionary<string, object> Claims { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Communication.Rpc.Fetcher.Factory
+{
+    public class AuthorizationHeader
+    {
+        public string Authorization { get; set; }
+    }
+}

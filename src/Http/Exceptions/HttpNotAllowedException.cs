@@ -1,0 +1,11 @@
+using System;
+
+namespace Shared.Http.Exceptions
+{
+    public class HttpNotAllowedException : Exception
+    {
+        public HttpNotAllowedException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Shared.Http.Exceptions
+{
+    public class HttpNotFoundException : Exception
+    {
+        public HttpNotFoundException(string message) : base(message)
+        {
+        }
+    }
+}
